@@ -21,11 +21,11 @@ namespace PeldeBex.TeamStash
         private readonly double _perSecond;
         private readonly Dictionary<long, Bucket> _buckets = new Dictionary<long, Bucket>();
 
-        public RateLimiter(double capacity, double perSecond)
+        public RateLimiter(double burst, double perSecond)
         {
-            if (capacity < 1) throw new ArgumentOutOfRangeException("capacity");
+            if (burst < 1) throw new ArgumentOutOfRangeException("burst");
             if (perSecond <= 0) throw new ArgumentOutOfRangeException("perSecond");
-            _capacity = capacity;
+            _capacity = burst;
             _perSecond = perSecond;
         }
 

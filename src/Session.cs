@@ -27,7 +27,7 @@ internal static class Session
     public static bool ClientEnabled;
 
     private static StashClient? _client;
-    public static StashClient Client => _client ??= new StashClient(Net.SendToServer, TheHost, Log.Debug);
+    public static StashClient Client => _client ??= new StashClient(data => Net.SendToServer(data), TheHost, Log.Debug);
     public static bool HasClient => _client != null;
 
     private static GameObject? _viewObject;        // holds the Container behind the window
@@ -88,13 +88,13 @@ internal static class Session
         return Client.Open(Time.unscaledTime);
     }
 
-    public static bool Busy => _client != null && _client.State != StashState.Idle;
+    public static bool Busy => _client != null && _client.State != ClientState.Idle;
 
     /// <summary>Closes the window, or drops an agreement that has not shown one yet.</summary>
     public static void Close()
     {
         if (View != null) EndSession(null, hide: true);
-        else if (_client != null && _client.State != StashState.Idle) _client.Close();
+        else if (_client != null && _client.State != ClientState.Idle) _client.Close();
     }
 
     // --- Ending a session ---
@@ -114,7 +114,7 @@ internal static class Session
             // Runs before the client is closed, while the stash is still held, so the last moves
             // are sent instead of being undone.
             Reconcile(force: true);
-            if (_client != null && _client.State != StashState.Idle) _client.Close();
+            if (_client != null && _client.State != ClientState.Idle) _client.Close();
             if (!string.IsNullOrEmpty(reason)) Say(reason);
             Teardown(hide);
         }
@@ -347,7 +347,7 @@ internal static class Session
                 EndSession(null, hide: true);
                 return;
             }
-            if (_client == null || _client.State == StashState.Idle)
+            if (_client == null || _client.State == ClientState.Idle)
             {
                 // The agreement went away without telling this code.
                 EndSession(null, hide: true);

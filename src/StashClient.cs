@@ -619,7 +619,7 @@ namespace PeldeBex.TeamStash
             if (!_pending.TryGetValue(key, out p))
                 return; // an answer that arrived twice
             _pending.Remove(key);
-            if (r.Status == Reject.Ok)
+            if (r.Status == Reject.None)
             {
                 // False means the stash kept the deposit. It is saved so a later hello does not
                 // report it again.

@@ -1,5 +1,4 @@
 using System;
-using Terminal = global::Terminal;
 
 namespace PeldeBex.TeamStash
 {

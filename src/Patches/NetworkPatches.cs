@@ -38,7 +38,7 @@ internal static class NetworkPatches {
                 if (!Plugin.Active) return;
                 // A lease does not survive the world: an open session ends without notifying, and both
                 // roles forget their state.
-                if (Session.View is not null) Session.EndSession(null, notify: false);
+                if (Session.View is not null) Session.EndSession(null, hide: false);
                 // Both resets run even when no view was open.
                 Session.Reset();
                 ServerState.Reset();
