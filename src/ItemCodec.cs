@@ -134,10 +134,10 @@ namespace PeldeBex.TeamStash
                 piece.m_gridPos = new Vector2i(0, 0);
                 piece.m_equipped = false;
 
-                // Durability is snapped to the middle of its whole hundredth, so the value that
-                // comes back out keys the same as the one that went in.
+                // Durability is snapped to its whole hundredth, so the value that comes back out
+                // keys the same as the one that went in.
                 int percent = (int) Math.Round(item.m_durability * 100.0);
-                piece.m_durability = (percent + 0.5f) * 0.01f;
+                piece.m_durability = percent * 0.01f;
 
                 // A 1×1 inventory holds just the one item, so the game's own Save writes the
                 // record.

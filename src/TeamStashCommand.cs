@@ -53,12 +53,12 @@ namespace PeldeBex.TeamStash
                 return true;
             }
 
-            // Exactly five words: teamstash mailbox return <player id> confirm.
+            // Four or five words: teamstash mailbox return <player id> [confirm].
             if (!string.Equals(args[2], "return", StringComparison.OrdinalIgnoreCase)
-                || args.Length != 5 || !long.TryParse(args[3], out var player))
+                || args.Length < 4 || args.Length > 5 || !long.TryParse(args[3], out var player))
                 return Usage;
             // The subcommand ignores case, but the confirmation word must match exactly.
-            if (!string.Equals(args[4], Confirm, StringComparison.Ordinal))
+            if (args.Length < 5 || !string.Equals(args[4], Confirm, StringComparison.Ordinal))
                 return "Only if that player is never coming back. If their character did save the items, this duplicates them." +
                     $" Type: teamstash mailbox return {player} confirm";
             // False covers both no mail and a failed save, so the message names both.
@@ -81,10 +81,10 @@ namespace PeldeBex.TeamStash
                 foreach (var line in lines) args.Context?.AddString(line);
                 return true;
             }
-            // Exactly four words: teamstash pending reclaim confirm.
-            if (!string.Equals(args[2], "reclaim", StringComparison.OrdinalIgnoreCase) || args.Length != 4)
+            // Three or four words: teamstash pending reclaim [confirm].
+            if (!string.Equals(args[2], "reclaim", StringComparison.OrdinalIgnoreCase) || args.Length > 4)
                 return Usage;
-            if (!string.Equals(args[3], Confirm, StringComparison.Ordinal))
+            if (args.Length < 4 || !string.Equals(args[3], Confirm, StringComparison.Ordinal))
                 return "Only if that server is gone for good. If it did store the items, this duplicates them." +
                     " Type: teamstash pending reclaim confirm";
             // A non-null refusal stops the reclaim before anything is moved.
