@@ -55,6 +55,16 @@ public class ItemCodecRules : IDisposable
         Assert.NotEqual(ItemCodec.KeyOf(Of("Sword", 50f, "a", "2")), ItemCodec.KeyOf(Of("Sword", 50f, "a", "3")));
     }
 
+    [Theory]
+    [InlineData(100.02f, "|10002|")]
+    [InlineData(1000f, "|100000|")]
+    [InlineData(0.03f, "|3|")]
+    public void A_described_item_reloads_with_the_durability_it_was_keyed_by(float durability, string keyed)
+    {
+        var entry = ItemCodec.Describe(Of("Sword", durability), 1);
+        Assert.Contains(keyed, entry.Key);
+    }
+
     [Fact]
     public void Validate_takes_only_what_the_data_really_is()
     {
