@@ -68,7 +68,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }
 
@@ -86,7 +85,7 @@ namespace BepInEx.Configuration
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
@@ -95,10 +94,7 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -107,7 +103,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is below minValue");
             MinValue = minValue;
@@ -121,7 +117,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
     }
 
@@ -216,8 +211,6 @@ namespace BepInEx.Configuration
         private static string Id(string section, string key) => section + "\n" + key;
 
         public ConfigEntryBase this[string section, string key] => _entries.TryGetValue(Id(section, key), out var e) ? e : null;
-
-        public IEnumerable<ConfigEntryBase> Entries => _order;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -116,7 +116,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
 
@@ -141,7 +140,6 @@ namespace UnityEngine
     {
         /// <summary>This process's clock, in seconds since start, plus whatever Engine.Skip added.</summary>
         public static float unscaledTime => (float)(Engine.Clock.Elapsed.TotalSeconds + Engine.Skipped);
-        public static float time => unscaledTime;
     }
 
     public static class Application

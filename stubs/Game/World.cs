@@ -257,15 +257,9 @@ public class Terminal : MonoBehaviour
 
     private void Awake() => InitTerminal();
 
+    // Where the game registers its own commands; mods add theirs after it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void InitTerminal()
-    {
-        new ConsoleCommand("help", "lists the commands", args =>
-        {
-            foreach (ConsoleCommand c in commands.Values) args.Context.AddString(c.Command + " - " + c.Description);
-            return true;
-        });
-    }
+    public static void InitTerminal() { }
 
     public void AddString(string text) => Console.WriteLine(text);
 
@@ -279,20 +273,18 @@ public class Terminal : MonoBehaviour
             AddString("Unknown command: " + words[0]);
             return;
         }
-        object result = command.Action(new ConsoleEventArgs(words, text, this));
+        object result = command.Action(new ConsoleEventArgs(words, this));
         if (result is string error) AddString(error);
     }
 
     public sealed class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
-        public ConsoleEventArgs(string[] args, string line, Terminal context)
+        public ConsoleEventArgs(string[] args, Terminal context)
         {
             Args = args;
-            FullLine = line;
             Context = context;
         }
 

@@ -76,7 +76,6 @@ public sealed class ZPackage
 
     public int Size() => (int)m_stream.Length;
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     internal void WriteObject(object o)
     {
@@ -128,9 +127,6 @@ public sealed class ZRpc
 
     public void Register<T>(string method, Action<ZRpc, T> f) =>
         m_functions[method] = (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T)));
-
-    public void Register<T, U>(string method, Action<ZRpc, T, U> f) =>
-        m_functions[method] = (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T)), (U)pkg.ReadObject(typeof(U)));
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -275,7 +271,6 @@ public sealed class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => s_isServer;
-    public bool IsDedicated() => s_isServer && Application.isBatchMode;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
     public ZNetPeer GetServerPeer() => s_isServer ? null : m_peers.Find(p => p.m_server);
 
