@@ -19,7 +19,7 @@ public static class Program
         GameHost host = GameHost.Start(args);
         while (!host.Ended)
         {
-            if (lines.TryDequeue(out string line)) host.Run(line);
+            if (host.Ready && lines.TryDequeue(out string line)) host.Run(line);
             else
             {
                 host.Frame();
