@@ -161,10 +161,7 @@ public class JobTests
     {
         using var h = InProcessHost.Listen();
         h.Do("config General SaveCharacterAfterStashChange false");
-        h.Do("give Wood 20");
-        h.Do("use workbench alt");
-        h.Do("put Wood 20");
-        h.Do("wait 0.3");
+        Stored(h, "Wood", 20);
         Assert.Contains("take 5 Wood", h.Do("take Wood 5"));
         Assert.Contains("Astrid: took 5 $item_wood.", h.Do("wait 0.3"));
         Assert.Contains("inventory: Wood x5", h.Do("inv"));
@@ -210,10 +207,7 @@ public class JobTests
         int port = Where.FreePort();
         using (var h = InProcessHost.Listen(dir))
         {
-            h.Do("give Wood 15");
-            h.Do("use workbench alt");
-            h.Do("put Wood 15");
-            h.Do("wait 0.3");
+            Stored(h, "Wood", 15);
         }
         Assert.True(File.Exists(StashFile(dir)));
         using (var again = new Remote(HostProcess.Server(port, dir, "--name", "Astrid", "--id", "1001")))
@@ -255,10 +249,7 @@ public class JobTests
     {
         using var h = InProcessHost.Listen();
         h.Do("config General SaveCharacterAfterStashChange false");
-        h.Do("give Wood 20");
-        h.Do("use workbench alt");
-        h.Do("put Wood 20");
-        h.Do("wait 0.3");
+        Stored(h, "Wood", 20);
         h.Do("take Wood 5");
         h.Do("wait 0.3");
         h.Do("close");
@@ -354,10 +345,7 @@ public class JobTests
     public void Job12_OwedItems_WhatDoesNotFitIsRecordedAndHandedOverOnceThereIsRoom()
     {
         using var h = InProcessHost.Listen();
-        h.Do("give Wood 50");
-        h.Do("use workbench alt");
-        h.Do("put Wood 50");
-        h.Do("wait 0.3");
+        Stored(h, "Wood", 50);
         h.Do("give Stone 1600");
         Assert.True(TeamStashControl.Withdraw("$item_wood", 20));
         Assert.Contains("Your inventory is full: the rest is waiting for room", h.Do("wait 0.3"));

@@ -75,6 +75,15 @@ internal static class Jobs
         return line.Substring(line.LastIndexOf(':') + 1).Trim();
     }
 
+    /// <summary>Gives the player items, opens the stash at the workbench and puts them in.</summary>
+    public static void Stored(InProcessHost h, string prefab, int count)
+    {
+        h.Do("give " + prefab + " " + count);
+        h.Do("use workbench alt");
+        h.Do("put " + prefab + " " + count);
+        h.Do("wait 0.3");
+    }
+
     public static void Entered(Remote client) => client.Until(() => client.Output.Contains("entered world"));
 
     /// <summary>Whether any method is patched under the Harmony id of this patch group.</summary>
