@@ -135,9 +135,10 @@ namespace PeldeBex.TeamStash
                 piece.m_equipped = false;
 
                 // Durability is snapped to its whole hundredth, so the value that comes back out
-                // keys the same as the one that went in.
+                // keys the same as the one that went in. The hundredth is worked out in double, so
+                // the float nearest to it is kept even where floats are coarse, as at 65536.06.
                 int percent = (int) Math.Round(item.m_durability * 100.0);
-                piece.m_durability = percent * 0.01f;
+                piece.m_durability = (float) (percent / 100.0);
 
                 // A 1×1 inventory holds just the one item, so the game's own Save writes the
                 // record.

@@ -406,6 +406,10 @@ namespace PeldeBex.TeamStash
             else if ((State == ClientState.Requesting || State == ClientState.Receiving)
                      && now - _requestedAt > RequestTimeoutSeconds)
             {
+                // A lease granted before the snapshot stalled is given back; an ungranted request
+                // is timed out by the server.
+                if (State == ClientState.Receiving)
+                    _send(Wire.EncodeRelease(LeaseId));
                 LastError = "The server did not answer.";
                 State = ClientState.Idle;
                 _openWhenSynced = false; // a timed-out open must not reopen on a later reconnect

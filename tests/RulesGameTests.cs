@@ -59,6 +59,7 @@ public class ItemCodecRules : IDisposable
     [InlineData(100.02f, "|10002|")]
     [InlineData(1000f, "|100000|")]
     [InlineData(0.03f, "|3|")]
+    [InlineData(65536.06f, "|6553606|")]
     public void A_described_item_reloads_with_the_durability_it_was_keyed_by(float durability, string keyed)
     {
         var entry = ItemCodec.Describe(Of("Sword", durability), 1);
