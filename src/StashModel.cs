@@ -4,232 +4,271 @@ using System.Collections.Generic;
 namespace PeldeBex.TeamStash
 {
     /// <summary>
-    /// On the server, what is recorded for one player: the last withdrawal
-    /// reported and the deposits already applied.
+    /// What the stash holds: one entry per key, kept in ordinal key order, so the same contents
+    /// always list, send and save the same way.
     /// </summary>
-    internal sealed class PlayerRecord
+    internal sealed class StashModel
     {
-        /// <summary>The highest withdrawal number reported.</summary>
-        public long LastWithdrawal;
+        // The most of one key that the stash and the mail may hold together: the bound the wire uses.
+        private const int MaxCount = 1000000;
 
-        /// <summary>The last deposit number applied, for the welcome.</summary>
-        public long LastDeposit;
+        // The most kinds plus mail lines the server keeps.
+        private const int MaxLines = 1024;
 
-        /// <summary>How many applied numbers are kept.</summary>
-        public const int MaxApplied = 32;
+        private List<StashEntry> _entries = new List<StashEntry>();
 
-        public bool WasApplied(long number)
+        public IReadOnlyList<StashEntry> Entries => _entries.AsReadOnly();
+
+        /// <summary>Entries never change, so the copy shares them; its list is its own.</summary>
+        public StashModel Clone()
         {
-            // Only the last MaxApplied numbers are kept. An older number that has fallen out reads
-            // as not applied.
-            return Applied.Contains(number);
+            return new StashModel { _entries = new List<StashEntry>(_entries) };
         }
 
-        public void MarkApplied(long number)
-        {
-            Applied.Add(number);
-            // Set to the most recent number marked, not the highest one.
-            LastDeposit = number;
-            // The oldest entries are dropped first. Example: the 33rd mark drops the first.
-            while (Applied.Count > MaxApplied)
-                Applied.RemoveAt(0);
-        }
-
-        public PlayerRecord Clone()
-        {
-            var r = new PlayerRecord { LastWithdrawal = LastWithdrawal, LastDeposit = LastDeposit };
-            // A new list, so marking the copy leaves the original's numbers as they were.
-            r.Applied.AddRange(Applied);
-            return r;
-        }
-
-        /// <summary>
-        /// In the order marked, at most MaxApplied entries.
-        /// </summary>
-        public readonly List<long> Applied = new List<long>();
-    }
-
-    /// <summary>A parked package for one player, kept on the server.</summary>
-    internal sealed class MailEntry
-    {
-        public long Player;
-        public long Number;
-        public List<StashEntry> Items;
-
-        public MailEntry(long player, long number, List<StashEntry> items)
-        {
-            Player = player;
-            Number = number;
-            Items = items;
-        }
+        public int KindCount => _entries.Count;
 
         public long TotalItems
         {
             get
             {
-                // A long sum, so large counts across lines do not overflow an int.
-                long t = 0;
-                foreach (var e in Items)
-                    t += e.Count;
-                return t;
+                long total = 0;
+                foreach (var e in _entries)
+                    total += e.Count;
+                return total;
             }
-        }
-    }
-
-    /// <summary>
-    /// Everything the server keeps: the stash, each player's record,
-    /// and the parked packages.
-    /// </summary>
-    internal sealed class StashData
-    {
-        public StashModel Model = new StashModel();
-
-        /// <summary>Per player; sorted by player, so a save writes the same bytes every time.</summary>
-        public readonly SortedDictionary<long, PlayerRecord> Players = new SortedDictionary<long, PlayerRecord>();
-
-        /// <summary>Parked packages, sorted by player, then by number.</summary>
-        public readonly List<MailEntry> Mail = new List<MailEntry>();
-
-        public StashData()
-        {
-        }
-
-        public StashData(StashModel model)
-        {
-            Model = model ?? new StashModel();
-        }
-
-        public StashData Clone()
-        {
-            // Records and item lists are new. Changes to the copy's lists do not reach the
-            // original.
-            var c = new StashData(Model.Clone());
-            foreach (var kv in Players)
-                c.Players[kv.Key] = kv.Value.Clone();
-            foreach (var m in Mail)
-                c.Mail.Add(new MailEntry(m.Player, m.Number, new List<StashEntry>(m.Items)));
-            return c;
-        }
-
-        /// <summary>A player's record, or null if there is none.</summary>
-        public PlayerRecord Find(long player)
-        {
-            PlayerRecord r;
-            return Players.TryGetValue(player, out r) ? r : null;
         }
 
         /// <summary>
-        /// A player's record, made if there is none. Null once the number of
-        /// records is at its limit: the caller must then write none of it.
+        /// The slots the entries fill at their stack size: 120 at stack 50 fill 3.
         /// </summary>
-        public PlayerRecord Record(long player)
+        public int SlotsUsed => Slots(_entries);
+
+        public int CountOf(string key)
         {
-            PlayerRecord r;
-            if (Players.TryGetValue(player, out r))
-                return r;
-            // At 4096 players no new record is made. Existing players still get theirs.
-            if (Players.Count >= 4096)
-                return null;
-            r = new PlayerRecord();
-            Players[player] = r;
-            return r;
+            int at = Find(_entries, key);
+            return at >= 0 ? _entries[at].Count : 0;
         }
 
-        /// <summary>Packages for one player, in number order.</summary>
-        public List<MailEntry> EntriesOf(long player)
+        /// <summary>All entries with this shared name together, whatever their quality or level.</summary>
+        public int CountByShared(string sharedName)
         {
-            var r = new List<MailEntry>();
-            // Number order holds only because AddMail keeps Mail sorted.
-            foreach (var e in Mail)
-                if (e.Player == player)
-                    r.Add(e);
-            return r;
+            long total = 0;
+            foreach (var e in _entries)
+                if (e.Shared == sharedName)
+                    total += e.Count;
+            return (int)Math.Min(total, int.MaxValue);
         }
 
-        /// <summary>How many item lines all packages hold together.</summary>
-        public int MailLines
+        /// <summary>
+        /// The client's view of a change: each remove takes what is there, up to its count, and each
+        /// add merges into the entry of its key. False, with nothing changed, when an entry is not
+        /// one the stash can hold or a count would no longer fit.
+        /// </summary>
+        public bool ApplyLoose(IList<ItemRef> removes, IList<StashEntry> adds)
         {
-            get
+            var next = new List<StashEntry>(_entries);
+            foreach (var r in removes)
             {
-                int n = 0;
-                foreach (var e in Mail)
-                    n += e.Items.Count;
-                return n;
+                if (r == null || string.IsNullOrEmpty(r.Key) || r.Count < 1)
+                    return false;
+                Take(next, r.Key, r.Count);
+            }
+            foreach (var a in adds)
+            {
+                if (a == null || string.IsNullOrEmpty(a.Key) || a.Count < 1 || a.MaxStack < 1)
+                    return false;
+                if (!Merge(next, a))
+                    return false;
+            }
+            _entries = next;
+            return true;
+        }
+
+        /// <summary>
+        /// The server's rule for a change. Removes come first and take only what is held; taken is
+        /// what they took, as full entries, one per key. Every add must pass validate, and the
+        /// validated entry is the one stored. A change with adds is refused unless, after it, the
+        /// entries fit capacity slots, each added key stays within the bound together with what the
+        /// mail holds of it, and kinds plus mail lines stay within the server's limit: so a later
+        /// return of all the mail cannot overflow. A change that only removes is always allowed.
+        /// A refusal leaves the model as it was.
+        /// </summary>
+        public Reject TryApply(IList<ItemRef> removes, IList<StashEntry> adds, int capacity,
+            Func<StashEntry, StashEntry> validate, out List<StashEntry> taken, int mailLines,
+            Func<string, long> mailCountOf)
+        {
+            taken = new List<StashEntry>();
+            var next = new List<StashEntry>(_entries);
+            var took = new List<StashEntry>();
+            foreach (var r in removes)
+            {
+                if (r == null || string.IsNullOrEmpty(r.Key) || r.Count < 1)
+                    return Reject.Invalid;
+                int at = Find(next, r.Key);
+                if (at < 0)
+                    continue;
+                var held = next[at];
+                int n = Math.Min(r.Count, held.Count);
+                Take(next, r.Key, n);
+                Merge(took, held.WithCount(n));
+            }
+
+            var added = new List<string>();
+            foreach (var add in adds)
+            {
+                var entry = validate(add);
+                if (entry == null || string.IsNullOrEmpty(entry.Key) || entry.Count < 1 || entry.Count > MaxCount
+                    || entry.MaxStack < 1)
+                    return Reject.Invalid;
+                if (!Merge(next, entry))
+                    return Reject.Full;
+                if (!added.Contains(entry.Key))
+                    added.Add(entry.Key);
+            }
+
+            if (added.Count > 0)
+            {
+                // What the removes took goes into the mail, so it still counts against the bound.
+                foreach (var key in added)
+                {
+                    int inTook = Find(took, key);
+                    long total = (long)next[Find(next, key)].Count
+                                 + (inTook >= 0 ? took[inTook].Count : 0)
+                                 + mailCountOf(key);
+                    if (total > MaxCount)
+                        return Reject.Full;
+                }
+                if ((long)next.Count + mailLines > MaxLines)
+                    return Reject.Full;
+                if (Slots(next) > capacity)
+                    return Reject.Full;
+            }
+
+            _entries = next;
+            taken = took;
+            return Reject.None;
+        }
+
+        /// <summary>Items coming back from the mail, merged by key. Never refused.</summary>
+        public void AddReturned(List<StashEntry> items)
+        {
+            foreach (var e in items)
+            {
+                int at = Find(_entries, e.Key);
+                if (at >= 0)
+                    _entries[at] = _entries[at].WithCount((int)Math.Min((long)_entries[at].Count + e.Count, int.MaxValue));
+                else
+                    _entries.Insert(~at, e);
             }
         }
 
-        public long MailCountOf(string key)
+        /// <summary>
+        /// A model of exactly these entries, in key order, or false with the reason when they cannot
+        /// be one.
+        /// </summary>
+        public static bool TryRestore(IEnumerable<StashEntry> entries, out StashModel model, out string error)
         {
-            long n = 0;
-            foreach (var m in Mail)
-                foreach (var e in m.Items)
-                    if (e.Key == key)
-                        n += e.Count;
-            return n;
-        }
-
-        public long MailItems
-        {
-            get
+            model = null;
+            error = null;
+            if (entries == null)
             {
-                long n = 0;
-                foreach (var e in Mail)
-                    n += e.TotalItems;
-                return n;
+                error = "no entries";
+                return false;
             }
+            var list = new List<StashEntry>();
+            int index = 0;
+            foreach (var e in entries)
+            {
+                if (e == null)
+                    error = "entry " + index + " is missing";
+                else if (string.IsNullOrEmpty(e.Key))
+                    error = "entry " + index + " has no key";
+                else if (e.Name == null || e.Shared == null)
+                    error = "entry " + index + " has no name";
+                else if (e.Data == null || e.Data.Length == 0)
+                    error = "entry " + index + " has no item data";
+                else if (e.Count < 1 || e.Count > MaxCount)
+                    error = "entry " + index + " has count " + e.Count;
+                else if (e.MaxStack < 1)
+                    error = "entry " + index + " has stack size " + e.MaxStack;
+                if (error != null)
+                    return false;
+                int at = Find(list, e.Key);
+                if (at >= 0)
+                {
+                    error = "entry " + index + " repeats a key";
+                    return false;
+                }
+                list.Insert(~at, e);
+                if (list.Count > MaxLines)
+                {
+                    error = "more than " + MaxLines + " kinds";
+                    return false;
+                }
+                index++;
+            }
+            model = new StashModel { _entries = list };
+            return true;
         }
 
-        public void AddMail(long player, long number, List<StashEntry> items)
+        private static int Slots(List<StashEntry> entries)
         {
-            // Kept in its place: by player, then by number.
-            int at = Mail.Count;
-            // The scan runs from the end, so an equal player and number lands after the existing
-            // one. Example: with (1,1),(1,3),(2,1), adding (1,2) goes in at index 1.
-            while (at > 0 && (Mail[at - 1].Player > player
-                              || (Mail[at - 1].Player == player && Mail[at - 1].Number > number)))
-                at--;
-            Mail.Insert(at, new MailEntry(player, number, items));
+            long slots = 0;
+            foreach (var e in entries)
+            {
+                long stack = Math.Max(1, e.MaxStack);
+                slots += (e.Count + stack - 1) / stack;
+            }
+            return (int)Math.Min(slots, int.MaxValue);
         }
 
-        public void RemoveMail(MailEntry entry)
+        /// <summary>The index of key in a list kept in key order, or the complement of where it goes.</summary>
+        private static int Find(List<StashEntry> list, string key)
         {
-            // MailEntry has no equality of its own, so this removes that exact instance.
-            Mail.Remove(entry);
+            int lo = 0;
+            int hi = list.Count - 1;
+            while (lo <= hi)
+            {
+                int mid = lo + (hi - lo) / 2;
+                int c = string.CompareOrdinal(list[mid].Key, key);
+                if (c == 0)
+                    return mid;
+                if (c < 0)
+                    lo = mid + 1;
+                else
+                    hi = mid - 1;
+            }
+            return ~lo;
         }
 
-        /// <summary>Players who own at least one package, in player order.</summary>
-        public List<long> PlayersWithMail()
+        // Takes up to count of key; an entry taken to nothing is removed.
+        private static void Take(List<StashEntry> list, string key, int count)
         {
-            var r = new List<long>();
-            // Player order follows the sort AddMail keeps.
-            foreach (var e in Mail)
-                if (!r.Contains(e.Player))
-                    r.Add(e.Player);
-            return r;
+            int at = Find(list, key);
+            if (at < 0)
+                return;
+            var held = list[at];
+            if (count >= held.Count)
+                list.RemoveAt(at);
+            else
+                list[at] = held.WithCount(held.Count - count);
+        }
+
+        // Adds into the entry of the same key, or in its place as a new one. False when the sum
+        // would not fit an int.
+        private static bool Merge(List<StashEntry> list, StashEntry add)
+        {
+            int at = Find(list, add.Key);
+            if (at < 0)
+            {
+                list.Insert(~at, add);
+                return true;
+            }
+            long sum = (long)list[at].Count + add.Count;
+            if (sum > int.MaxValue)
+                return false;
+            list[at] = list[at].WithCount((int)sum);
+            return true;
         }
     }
-
-    /// <summary>A deposit the local character has recorded and the server has not yet settled.</summary>
-    internal sealed class PendingDeposit
-    {
-        public long Number;
-        public List<StashEntry> Entries;
-
-        public PendingDeposit(long number, List<StashEntry> entries)
-        {
-            Number = number;
-            Entries = entries;
-        }
-    }
-
-    /// <summary>The outcome of loading the saved stash.</summary>
-    internal sealed class LoadResult
-    {
-        public LoadStatus Status;
-        public StashModel Model;
-        public StashData Data;
-        public string Error;
-        public string MovedTo;
-    }
-
 }
