@@ -479,8 +479,8 @@ internal static class Session
         {
             var takeNow = new List<ItemRef>();
             var putNow = new List<StashEntry>();
-            while (taking < asked.Count && takeNow.Count < 64) takeNow.Add(asked[taking++]);
-            while (giving < put.Count && putNow.Count < 64) putNow.Add(put[giving++]);
+            while (taking < asked.Count && takeNow.Count < Wire.MaxEntries) takeNow.Add(asked[taking++]);
+            while (giving < put.Count && putNow.Count < Wire.MaxEntries) putNow.Add(put[giving++]);
             if (!client.Submit(takeNow, putNow, Time.unscaledTime))
             {
                 // Only the deposits of the failed round are undone here. Both bases are
@@ -942,7 +942,7 @@ internal static class Session
         int offset = 0;
         while (offset < refs.Count)
         {
-            List<ItemRef> batch = refs.GetRange(offset, Math.Min(64, refs.Count - offset));
+            List<ItemRef> batch = refs.GetRange(offset, Math.Min(Wire.MaxEntries, refs.Count - offset));
             offset += batch.Count;
             if (!Client.Submit(batch, new List<StashEntry>(), Time.unscaledTime)) return false;
         }

@@ -88,10 +88,11 @@ internal static class Wire {
     /// Any other first byte is refused by TryPeekType, so both sides must share this value.
     /// </summary>
     public const byte Version = 2;
-    /// <summary>
-    /// Also bounds the number of entries in Op, Pending records and Result.
-    /// </summary>
     public const int MaxHolderChars = 64;
+    /// <summary>
+    /// Bounds the number of entries in Op, Pending records and Result.
+    /// </summary>
+    public const int MaxEntries = 64;
     /// <summary>
     /// Bounds both the part count in a Grant and the entry count within one Part.
     /// </summary>
@@ -309,7 +310,7 @@ internal static class Wire {
             long number = r.Long();
             int entries = r.Int();
             // Each record holds 1 to 64 entries.
-            if (!r.Ok || number <= lowest || entries < 1 || entries > MaxHolderChars) return false;
+            if (!r.Ok || number <= lowest || entries < 1 || entries > MaxEntries) return false;
             lowest = number;
             var picked = new List<StashEntry>();
             for (int j = 0; j < entries; j++) {
@@ -343,7 +344,7 @@ internal static class Wire {
         if (r == null) return false;
         var op = new OpMsg { LeaseId = r.Long(), Seq = r.Int(), Deposit = r.Long() };
         int removes = r.Int();
-        if (!r.Ok || op.Deposit < 0 || removes < 0 || removes > MaxHolderChars) return false;
+        if (!r.Ok || op.Deposit < 0 || removes < 0 || removes > MaxEntries) return false;
         for (int i = 0; i < removes; i++) {
             // Remove keys use the same 4096-character cap as entry keys.
             string key = r.Text(4096);
@@ -352,7 +353,7 @@ internal static class Wire {
             op.Removes.Add(new ItemRef(key, amount));
         }
         int adds = r.Int();
-        if (!r.Ok || adds < 0 || adds > MaxHolderChars) return false;
+        if (!r.Ok || adds < 0 || adds > MaxEntries) return false;
         for (int i = 0; i < adds; i++) {
             StashEntry e = r.Entry(false);
             if (!r.Ok || e == null) return false;
@@ -405,7 +406,7 @@ internal static class Wire {
         if (r == null) return false;
         var part = new PartMsg { LeaseId = r.Long(), Index = r.Int() };
         int count = r.Int();
-        // A part's entry count is bounded by MaxParts, not MaxHolderChars.
+        // A part's entry count is bounded by MaxParts, not MaxEntries.
         if (!r.Ok || part.Index < 0 || count < 0 || count > MaxParts) return false;
         for (int i = 0; i < count; i++) {
             StashEntry e = r.Entry(true);
@@ -426,7 +427,7 @@ internal static class Wire {
         result.Withdrawal = r.Long();
         int count = r.Int();
         // Status must be a defined Reject value, and at most 64 withdrawn entries are accepted.
-        if (!r.Ok || !Enum.IsDefined(typeof(Reject), code) || result.Withdrawal < 0 || count < 0 || count > MaxHolderChars) return false;
+        if (!r.Ok || !Enum.IsDefined(typeof(Reject), code) || result.Withdrawal < 0 || count < 0 || count > MaxEntries) return false;
         result.Status = (Reject)code;
         for (int i = 0; i < count; i++) {
             StashEntry e = r.Entry(true);
