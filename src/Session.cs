@@ -625,7 +625,7 @@ internal static class Session
         {
             int index = merged.FindIndex(e => e.Key == entry.Key);
             if (index >= 0) merged[index] = merged[index].WithCount(
-                (int)Math.Min((long)merged[index].Count + entry.Count, 1000000L));
+                (int)Math.Min((long)merged[index].Count + entry.Count, StashModel.MaxCount));
             else merged.Add(entry);
         }
 

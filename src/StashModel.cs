@@ -10,10 +10,10 @@ namespace PeldeBex.TeamStash
     internal sealed class StashModel
     {
         // The most of one key that the stash and the mail may hold together: the bound the wire uses.
-        private const int MaxCount = 1000000;
+        public const int MaxCount = 1000000;
 
         // The most kinds plus mail lines the server keeps.
-        private const int MaxLines = 1024;
+        public const int MaxLines = 1024;
 
         private List<StashEntry> _entries = new List<StashEntry>();
 

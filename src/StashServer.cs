@@ -612,7 +612,7 @@ namespace PeldeBex.TeamStash
             if (taken.Count > 0)
             {
                 if (next.EntriesOf(player).Count >= 128) return Reject.MailboxFull;
-                if (next.Model.KindCount + next.MailLines + taken.Count > 1024) return Reject.MailboxFull;
+                if (next.Model.KindCount + next.MailLines + taken.Count > StashModel.MaxLines) return Reject.MailboxFull;
                 // The number is taken on the clone after the limits pass, so a refusal or failed
                 // save uses no number.
                 withdrawal = ++rec.LastWithdrawal;

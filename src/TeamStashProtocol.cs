@@ -316,7 +316,7 @@ internal static class Wire {
             for (int j = 0; j < entries; j++) {
                 StashEntry e = r.Entry(false);
                 // Each entry needs a key, a count of 1 to 1,000,000 and at least one data byte.
-                if (!r.Ok || e == null || string.IsNullOrEmpty(e.Key) || e.Count < 1 || e.Count > 1_000_000 || e.Data == null || e.Data.Length < 1) return false;
+                if (!r.Ok || e == null || string.IsNullOrEmpty(e.Key) || e.Count < 1 || e.Count > StashModel.MaxCount || e.Data == null || e.Data.Length < 1) return false;
                 picked.Add(e);
             }
             parsed.Add(new PendingDeposit(number, picked));
