@@ -455,16 +455,16 @@ internal static class Session
             if (took < gone.Value || shown < took) delta.Anomaly = true;
             if (shown > 0) asked.Add(new ItemRef(gone.Key, shown));
         }
-        foreach (KeyValuePair<string, int> put2 in delta.Deposited)
+        foreach (KeyValuePair<string, int> added in delta.Deposited)
         {
             // The first stack with this key is used as the template to describe the whole
             // deposited count.
-            ItemDrop.ItemData? made = FindInView(put2.Key);
-            StashEntry? entry = made != null ? ItemCodec.Describe(made, put2.Value) : null;
+            ItemDrop.ItemData? made = FindInView(added.Key);
+            StashEntry? entry = made != null ? ItemCodec.Describe(made, added.Value) : null;
             if (entry == null)
             {
                 // The item cannot be described: give it back rather than guess.
-                UndoDeposit(player, put2.Key, put2.Value);
+                UndoDeposit(player, added.Key, added.Value);
                 delta.Anomaly = true;
                 continue;
             }
@@ -926,8 +926,8 @@ internal static class Session
             int take = Math.Min(left, item.m_stack);
             if (take >= item.m_stack) View.RemoveItem(item);
             else View.RemoveItem(item, take);
-            requested.TryGetValue(key, out int so);
-            requested[key] = so + take;
+            requested.TryGetValue(key, out int soFar);
+            requested[key] = soFar + take;
             left -= take;
         }
         // Only the window base moves. The items are not given to the player here, so the next

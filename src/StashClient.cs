@@ -318,7 +318,6 @@ namespace PeldeBex.TeamStash
         {
             if (State == ClientState.Idle)
                 return;
-            long lease = LeaseId;
             // Receiving counts because the server has already granted the lease, so it must be
             // released.
             bool wasHolding = State == ClientState.Holding || State == ClientState.Receiving;
@@ -330,7 +329,7 @@ namespace PeldeBex.TeamStash
                 Known = View;
             // A request never granted needs no word: the server times it out.
             if (wasHolding)
-                _send(Wire.EncodeRelease(lease));
+                _send(Wire.EncodeRelease(LeaseId));
         }
 
         /// <summary>
@@ -722,12 +721,11 @@ namespace PeldeBex.TeamStash
             _debug(why);
             if (State != ClientState.Idle)
             {
-                long lease = LeaseId;
                 bool wasHolding = State == ClientState.Holding || State == ClientState.Receiving;
                 State = ClientState.Idle;
                 _parts.Clear();
                 if (wasHolding)
-                    _send(Wire.EncodeRelease(lease));
+                    _send(Wire.EncodeRelease(LeaseId));
                 _host.CloseWindow("The team stash closed: reconnect to use it again.");
             }
         }

@@ -566,8 +566,7 @@ namespace PeldeBex.TeamStash
             {
                 _options.Debug($"Refused operation {m.Seq} from {lease.HolderName}: {status}.");
                 // Any refused operation ends the lease, and the client must acquire again.
-                var ended = _leases.Release(sender, lease.Id) ? lease : null;
-                if (ended != null) Ended(ended, CloseReason.Rejected, notify: true);
+                if (_leases.Release(sender, lease.Id)) Ended(lease, CloseReason.Rejected, notify: true);
             }
         }
 
