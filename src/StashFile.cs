@@ -23,10 +23,9 @@ namespace PeldeBex.TeamStash
         private const int Version = 1;
         private const int HashLength = 32;
 
-        // The bounds the server keeps: the wire's count per key, kinds plus mail lines, player
-        // records, and the applied numbers of one record.
-        private const int MaxCount = 1000000;
-        private const int MaxLines = 1024;
+        // The most player records the server keeps. The count per key and the kinds plus mail
+        // lines are read back against StashModel's bounds, the applied numbers against
+        // PlayerRecord's.
         private const int MaxPlayers = 4096;
 
         public static byte[] Serialize(StashData data)
@@ -167,7 +166,7 @@ namespace PeldeBex.TeamStash
             int kinds = r.Int();
             if (!r.Ok)
                 return Failed(r, out error);
-            if (kinds < 0 || kinds > MaxLines)
+            if (kinds < 0 || kinds > StashModel.MaxLines)
             {
                 error = "entry count " + kinds + " out of range";
                 return null;
@@ -235,7 +234,7 @@ namespace PeldeBex.TeamStash
             int mails = r.Int();
             if (!r.Ok)
                 return Failed(r, out error);
-            if (mails < 0 || mails > MaxLines)
+            if (mails < 0 || mails > StashModel.MaxLines)
             {
                 error = "mail count " + mails + " out of range";
                 return null;
@@ -248,7 +247,7 @@ namespace PeldeBex.TeamStash
                 int count = r.Int();
                 if (!r.Ok)
                     return Failed(r, out error);
-                if (number < 1 || count < 1 || count > MaxLines)
+                if (number < 1 || count < 1 || count > StashModel.MaxLines)
                 {
                     error = "mail " + i + " is out of range";
                     return null;
@@ -268,7 +267,7 @@ namespace PeldeBex.TeamStash
                     var e = r.Entry();
                     if (!r.Ok)
                         return Failed(r, out error);
-                    if (string.IsNullOrEmpty(e.Key) || e.Data.Length == 0 || e.Count < 1 || e.Count > MaxCount
+                    if (string.IsNullOrEmpty(e.Key) || e.Data.Length == 0 || e.Count < 1 || e.Count > StashModel.MaxCount
                         || e.MaxStack < 1)
                     {
                         error = "mail " + i + " holds an entry out of range";
@@ -281,9 +280,9 @@ namespace PeldeBex.TeamStash
             }
 
             // What the server keeps to, so that returning all the mail cannot overflow.
-            if (model.KindCount + lines > MaxLines)
+            if (model.KindCount + lines > StashModel.MaxLines)
             {
-                error = "more than " + MaxLines + " kinds and mail lines";
+                error = "more than " + StashModel.MaxLines + " kinds and mail lines";
                 return null;
             }
             var keys = new HashSet<string>(StringComparer.Ordinal);
@@ -294,9 +293,9 @@ namespace PeldeBex.TeamStash
                     keys.Add(e.Key);
             foreach (var key in keys)
             {
-                if (model.CountOf(key) + data.MailCountOf(key) > MaxCount)
+                if (model.CountOf(key) + data.MailCountOf(key) > StashModel.MaxCount)
                 {
-                    error = "more than " + MaxCount + " of one item";
+                    error = "more than " + StashModel.MaxCount + " of one item";
                     return null;
                 }
             }
